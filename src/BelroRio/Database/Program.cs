@@ -26,6 +26,7 @@ namespace BelroRio
     {
         static void Main(string[] args)
         {
+            if (args.Length > 0) Host = args[0];
             Console.WriteLine("正在读取.....");
             if (!Initial())
             {

@@ -75,10 +75,11 @@ namespace BelroRio.Tests
             File.Copy(Path.Combine(Site, "data", "readme.txt"), Path.Combine(Program.LocalDir, "readme.txt"));
 
             var files = (List<myFile>)Call("GetXml", Program.Host + "update.xml");
-            Assert.Equal("1.0.0", files.First(p => p.Name == "Galvenia_Windows.exe").Version);
+            var exe = files.First(p => p.Name == "Galvenia_Windows.exe");
+            Assert.Equal("1.0.0", exe.Version);
             Call("CheckFilesMd5", files);
 
-            Assert.Equal(files[0].MD5, Program.GetMD5HashFromFile(Program.LocalDir + "\\Galvenia_Windows.exe"));
+            Assert.Equal(exe.MD5, Program.GetMD5HashFromFile(Program.LocalDir + "\\Galvenia_Windows.exe"));
             Assert.Contains("已加载增量1/2", output.ToString());
             Assert.DoesNotContain("已加载增量2/2", output.ToString());
         }

@@ -44,8 +44,8 @@ namespace BelroRio
             try
             {
 
-                var freeBytes = GetHardDiskFreeSpace(LocalDir.First().ToString());
-                if (freeBytes < 50)
+                var freeMegabytes = GetHardDiskFreeSpace(LocalDir.First().ToString());
+                if (freeMegabytes < 50)
                 {
                     Console.WriteLine("您的硬盘空间不足,系统盘至少需要50MB空间");
                     return false;

@@ -50,10 +50,10 @@ namespace BelroRio
                     Console.WriteLine("您的硬盘空间不足,系统盘至少需要50MB空间");
                     return false;
                 }
-                var xml_filess = GetXml(Host + "update.xml");
-                var galveniaExefile = xml_filess.FirstOrDefault(p => p.Name == "Galvenia_Windows.exe");
+                var xml_files = GetXml(Host + "update.xml");
+                var galveniaExefile = xml_files.FirstOrDefault(p => p.Name == "Galvenia_Windows.exe");
                 Console.WriteLine("已载入版本：" + galveniaExefile.Version.ToString());
-                CheckFilesMd5(xml_filess);
+                CheckFilesMd5(xml_files);
                 Console.WriteLine("完成");
                 System.Diagnostics.Process.Start(LocalDir + "\\Galvenia_Windows.exe");
                 return true;
